@@ -14,8 +14,8 @@ public class CheapFleetInstallerTests
 
     private static readonly Type Installer = Assembly.Load("CheapFleetInstaller").GetType("CheapFleetInstaller", true);
 
-    /// <summary>Runs Main, closing each dialog it shows and recording that dialog's caption.</summary>
-    private static int RunMain(string[] args, List<string> captions)
+    /// <summary>Runs Main, closing each dialog it shows and recording that dialog's caption and text.</summary>
+    private static int RunMain(string[] args, List<string> dialogs)
     {
         using (var timer = new Timer { Interval = 200 })
         {
@@ -23,7 +23,9 @@ public class CheapFleetInstallerTests
             {
                 foreach (Form form in Application.OpenForms)
                 {
-                    captions.Add(form.Text);
+                    // Under Mono a message box keeps its text in the private field msgbox_text.
+                    object text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                    dialogs.Add(form.Text + ": " + text);
                     form.Close();
                     return;
                 }
@@ -68,25 +70,25 @@ public class CheapFleetInstallerTests
     [Fact]
     public void OtherArgumentsAreRefusedWithADialog()
     {
-        var captions = new List<string>();
-        Assert.Equal(2, RunMain(new[] { "--verify-only", "--force" }, captions));
-        Assert.Equal(new[] { StoppedCaption }, captions);
+        var dialogs = new List<string>();
+        Assert.Equal(2, RunMain(new[] { "--verify-only", "--force" }, dialogs));
+        Assert.StartsWith(StoppedCaption + ": This installer does not accept command-line options.", Assert.Single(dialogs));
     }
 
     [Fact]
     public void VerifyOnlyReportsAnIncompleteCopyByExitCodeAlone()
     {
-        var captions = new List<string>();
-        Assert.Equal(2, RunMain(new[] { "--VERIFY-ONLY" }, captions));
-        Assert.Empty(captions);
+        var dialogs = new List<string>();
+        Assert.Equal(2, RunMain(new[] { "--VERIFY-ONLY" }, dialogs));
+        Assert.Empty(dialogs);
     }
 
     [Fact]
     public void InstallStopsAtAnIncompleteCopyWithADialog()
     {
-        var captions = new List<string>();
-        Assert.Equal(2, RunMain(new string[0], captions));
-        Assert.Equal(new[] { StoppedCaption }, captions);
+        var dialogs = new List<string>();
+        Assert.Equal(2, RunMain(new string[0], dialogs));
+        Assert.StartsWith(StoppedCaption + ": The CheapFleet download is incomplete.", Assert.Single(dialogs));
     }
 
     [Fact]
